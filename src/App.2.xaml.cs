@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace RadSend;
+
+public partial class App : Application;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RadSend
+{
+    public partial class App : Application
+    {
+    }
+}
