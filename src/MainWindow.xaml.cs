@@ -99,8 +99,8 @@ public partial class MainWindow : Window
     {
         EchoDotBrush.Color = state switch
         {
-            EchoState.Ok => (Color)ColorConverter.ConvertFromString("#10B981")!,
-            EchoState.Failed => (Color)ColorConverter.ConvertFromString("#EF4444")!,
+            EchoState.Ok => ((SolidColorBrush)FindResource("Accent")).Color,
+            EchoState.Failed => ((SolidColorBrush)FindResource("Danger")).Color,
             EchoState.Testing => (Color)ColorConverter.ConvertFromString("#F59E0B")!,
             _ => (Color)ColorConverter.ConvertFromString("#3F3F46")!,
         };
